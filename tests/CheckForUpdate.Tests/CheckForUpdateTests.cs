@@ -12,7 +12,6 @@ namespace CheckForUpdate.Tests
     {
         //每个测试一个新的临时目录，路径像调用者一样用\拼接
         private readonly string dir = Directory.CreateTempSubdirectory().FullName;
-        private readonly string client;
         private readonly string localXml;
         //DownUpdateList下载后保存的路径
         private readonly string tempXml;
@@ -24,7 +23,7 @@ namespace CheckForUpdate.Tests
 
         public CheckForUpdateTests()
         {
-            client = Path.Combine(dir, "Client");
+            string client = Path.Combine(dir, "Client");
             localXml = client + "\\UpdateList.xml";
             tempXml = client + "\\Temp\\\\UpdateList.xml";
 
