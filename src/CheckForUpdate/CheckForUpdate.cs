@@ -214,8 +214,9 @@ namespace CheckForUpdate
 
                     allbyte -= OKBytes;
                 }
-                //如果赋值给bufferbyte会出现已经下载的部分即startbyte以后的字节都为0
-                //如果没有下载则全部为空
+                //没有下载完整时startbyte以后的字节都为0，不写入文件，返回失败
+                if (allbyte > 0)
+                    return false;
 
                 //使用文件流将下载的文件写入到指定的路径
 
@@ -348,6 +349,8 @@ namespace CheckForUpdate
             {
                 try
                 {
+                    if (File.Exists(strpath + "\\AutoUpdateOld.exe"))
+                        File.Delete(strpath + "\\AutoUpdateOld.exe");
                     File.Move(strpath + "\\AutoUpdate.exe", strpath + "\\AutoUpdateOld.exe");
                     Thread.Sleep(1000);
                 }

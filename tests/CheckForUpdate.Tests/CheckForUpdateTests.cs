@@ -20,6 +20,8 @@ namespace CheckForUpdate.Tests
         private readonly HttpListener listener = new HttpListener();
         private readonly string url;
         private string served;
+        //为true时多报一个字节的长度，发完内容后断开连接
+        private bool cut;
 
         public CheckForUpdateTests()
         {
@@ -52,8 +54,10 @@ namespace CheckForUpdate.Tests
                     if (served != null && context.Request.Url.AbsolutePath.EndsWith("/UpdateList.xml"))
                     {
                         byte[] data = Encoding.UTF8.GetBytes(served);
-                        context.Response.ContentLength64 = data.Length;
+                        context.Response.ContentLength64 = data.Length + (cut ? 1 : 0);
                         context.Response.OutputStream.Write(data, 0, data.Length);
+                        if (cut)
+                            context.Response.Abort();
                     }
                     else
                         context.Response.StatusCode = 404;
@@ -106,6 +110,9 @@ namespace CheckForUpdate.Tests
             Assert.NotEqual("", check.errormessage);
 
             Assert.Equal(-3, Down("1.0.0", null));
+            cut = true;
+            Assert.Equal(-3, Down("1.0.0", Xml(url, "1.0.1")));
+            cut = false;
             Assert.Equal(-4, Down("1.0.0", "<AutoUpdater><Updater><Url>" + url + "</Url></Updater></AutoUpdater>"));
             Assert.Equal(-1, new CheckForUpdate().DownUpdateList("UpdateList.xml"));
         }
@@ -116,6 +123,7 @@ namespace CheckForUpdate.Tests
             string app = Path.Combine(dir, "App");
             File.WriteAllBytes(app + "\\AutoUpdate.exe", new byte[] { 1 });
             File.WriteAllBytes(app + "\\AutoUpdateNew.exe", new byte[] { 2 });
+            File.WriteAllBytes(app + "\\AutoUpdateOld.exe", new byte[] { 0 });
             Assert.Equal(1, new CheckForUpdate().AutoRename(app));
             Assert.Equal(new byte[] { 2 }, File.ReadAllBytes(app + "\\AutoUpdate.exe"));
             Assert.False(File.Exists(app + "\\AutoUpdateNew.exe"));
