@@ -32,7 +32,7 @@ namespace CheckForUpdate
             {
                 sTempList = sLocalXml.Substring(0, sLocalXml.LastIndexOf("\\")) + "\\Temp\\";
                 if (!Directory.Exists(sTempList))
-                    CreateDirtory(sTempList);
+                    CreateDirectory(sTempList);
             }
             catch
             {
@@ -311,7 +311,7 @@ namespace CheckForUpdate
         /// 创建目录
         /// </summary>
         /// <param name="path">从根开始的全路径</param>
-        private void CreateDirtory(string path)
+        private void CreateDirectory(string path)
         {
             if (!File.Exists(path))
             {
