@@ -257,15 +257,14 @@ namespace CheckForUpdate
                 return true;
             else
             {
-                string form = " .";
-                char[] factor = form.ToCharArray();
+                char[] separators = " .".ToCharArray();
                 bool isNewVer = false;
 
                 //如果获得的版本号不是X.X.X的形式就抛出异常
                 try
                 {
-                    string[] sCurrentVer = currentVer.Split(factor, 5);
-                    string[] sNewVer = newVer.Split(factor, 5);
+                    string[] sCurrentVer = currentVer.Split(separators, 5);
+                    string[] sNewVer = newVer.Split(separators, 5);
 
                     //比较新旧版本的每一个版本号与自己的
                     for (int i = 0; i < (sNewVer.Length < sCurrentVer.Length ? sNewVer.Length : sCurrentVer.Length); i++)
@@ -280,11 +279,11 @@ namespace CheckForUpdate
                             isNewVer = false;
                             break;
                         }
-                        int arraysNewVer = System.Convert.ToInt32(sNewVer[i]);
-                        int arraysCurrentVer = System.Convert.ToInt32(sCurrentVer[i]);
+                        int iNewVer = System.Convert.ToInt32(sNewVer[i]);
+                        int iCurrentVer = System.Convert.ToInt32(sCurrentVer[i]);
 
                         //如果相同则进行下一个版本号
-                        if (arraysNewVer == arraysCurrentVer)
+                        if (iNewVer == iCurrentVer)
                         {
                             continue;
                         }
@@ -293,7 +292,7 @@ namespace CheckForUpdate
                         //则返回true 否则返回false
                         else
                         {
-                            isNewVer = arraysNewVer > arraysCurrentVer;
+                            isNewVer = iNewVer > iCurrentVer;
                             break;
                         }
                     }
