@@ -55,7 +55,7 @@ namespace CheckForUpdate
                 return -2;
             }
 
-            //下载服务器端的UpdateXml.xml并保存到刚创建的目录中
+            //下载服务器端的UpdateList.xml并保存到刚创建的目录中
             //如果失败则返回-3
             try
             {
@@ -128,7 +128,7 @@ namespace CheckForUpdate
         /// <returns></returns>
         private bool HttpGetFile(string sUrl, string sLocalPath)
         {
-            //用于获取下载内容的WebClien对象
+            //用于获取下载内容的WebClient对象
             WebClient client = new WebClient();
 
             //存放文件的大小
@@ -158,7 +158,7 @@ namespace CheckForUpdate
 
                 //已经下载的内容的长度
                 /*
-                 * 注： 由于webresponse.getstream()并不能一下就获得所有的现有数据
+                 * 注： 由于WebResponse.GetResponseStream()并不能一下就获得所有的现有数据
                  * 而是在循环时不断变化的即每次下载都不是全部数据
                  * 所以用startbyte和newbyte来记数
                  */
@@ -176,7 +176,7 @@ namespace CheckForUpdate
                     if (newbyte > allbyte)
                         newbyte = allbyte;
 
-                    //由于webresponse.getstream().read读取网络数据时可能的最大长度20480，而实际读取的长度远远小于这个最大长度
+                    //由于WebResponse.GetResponseStream().Read读取网络数据时可能的最大长度20480，而实际读取的长度远远小于这个最大长度
                     //由此有时候会发生提前中断的情况，大约1M的文件，就可能断掉1次；数据量越大，断掉的机会越大；	
                     //由于无法得知究竟是因为读取数据块不完整而中断还是已经读完，所以读取时进行=0判断是不正确的。
 
